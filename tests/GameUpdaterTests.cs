@@ -93,8 +93,9 @@ namespace DorlaRex
             Write("game/a.txt", "old");
             Write("patch/a.txt", "bad");
             var manifest = Manifest(Path.Combine(_dir, "patch"), Entry("a.txt", "new"));
-            var pending = await Updater().ScanAsync(manifest, new Messages(), CancellationToken.None);
-            var ex = await Assert.ThrowsAsync<InvalidDataException>(() => Updater().DownloadAsync(manifest, pending, new Messages(), CancellationToken.None));
+            var updater = Updater();
+            var pending = await updater.ScanAsync(manifest, new Messages(), CancellationToken.None);
+            var ex = await Assert.ThrowsAsync<InvalidDataException>(() => updater.DownloadAsync(manifest, pending, new Messages(), CancellationToken.None));
             Assert.Equal("Integrity check failed for a.txt", ex.Message);
             Assert.Equal("old", File.ReadAllText(Path.Combine(_game, "a.txt")));
             Assert.Equal(new[] { "a.txt" }, Directory.GetFiles(_game).Select(Path.GetFileName));
@@ -106,8 +107,7 @@ namespace DorlaRex
             Write("server/files/sub/b.txt", "B");
             var url = Serve("server");
             Write("server/manifest.json", Json(Manifest(url + "files/", Entry("sub/b.txt", "B"))));
-            Write(Path.Combine(LauncherConfig.BaseDirectory, "launcher.json"),
-                Json(Config(url + "manifest.json")));
+            Write(Path.Combine(LauncherConfig.BaseDirectory, "launcher.json"), Json(Config(url + "manifest.json")));
             Assert.Equal("Checking files 1/1|Downloading sub/b.txt|The game is up to date.", await Start());
             Assert.Equal("B", File.ReadAllText(Path.Combine(_game, "sub", "b.txt")));
             Assert.Equal("Checking files 1/1|The game is up to date.", await Start());

@@ -126,16 +126,16 @@ namespace DorlaRex
                 using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
                 {
                     var buffer = new byte[81920];
-                    long wrotePart = 0;
-                    int part;
-                    while ((part = await input.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
+                    long written = 0;
+                    int read;
+                    while ((read = await input.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                     {
-                        await output.WriteAsync(buffer, 0, part, token).ConfigureAwait(false);
-                        wrotePart += part;
+                        await output.WriteAsync(buffer, 0, read, token).ConfigureAwait(false);
+                        written += read;
                         progress.Report(new ProgressInfo
                         {
                             Message = "Downloading " + item.File.Path,
-                            CompletedBytes = completedBytes + wrotePart,
+                            CompletedBytes = completedBytes + written,
                             TotalBytes = totalBytes,
                             CompletedFiles = completedFiles,
                             TotalFiles = pending.Count
